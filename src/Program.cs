@@ -1,0 +1,21 @@
+using System;
+using System.Windows.Forms;
+
+namespace FelicaTest
+{
+	static class Program
+	{
+		/// <summary>
+		/// アプリケーションのメイン エントリ ポイントです。
+		/// </summary>
+		[STAThread]
+		static void Main()
+		{
+			Application.EnableVisualStyles();
+			// This must run before the first window is created, or it throws
+			// InvalidOperationException.
+			Application.SetCompatibleTextRenderingDefault(false);
+			Application.Run(new Form1());
+		}
+	}
+}
