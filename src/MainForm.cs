@@ -373,6 +373,7 @@ namespace FelicaTest
 			this.checkBoxMessage.Size = new System.Drawing.Size(136, 16);
 			this.checkBoxMessage.TabIndex = 5;
 			this.checkBoxMessage.Text = "メッセージを表示する";
+			this.checkBoxMessage.CheckedChanged += new System.EventHandler(this.checkBoxMessage_CheckedChanged);
 			// 
 			// textBoxMessage
 			// 
@@ -391,6 +392,7 @@ namespace FelicaTest
 			this.buttonIp.Size = new System.Drawing.Size(64, 23);
 			this.buttonIp.TabIndex = 27;
 			this.buttonIp.Text = "IPを取得";
+			this.buttonIp.Click += new System.EventHandler(this.buttonIp_Click);
 			// 
 			// numericUpDownPort
 			// 
@@ -408,6 +410,8 @@ namespace FelicaTest
 			0,
 			0,
 			0});
+			this.numericUpDownPort.ValueChanged += new System.EventHandler(this.numericUpDownPort_ValueChanged);
+			this.numericUpDownPort.Leave += new System.EventHandler(this.numericUpDownPort_Leave);
 			// 
 			// labelPort
 			// 
@@ -432,6 +436,7 @@ namespace FelicaTest
 			this.textBoxIp.Size = new System.Drawing.Size(88, 19);
 			this.textBoxIp.TabIndex = 23;
 			this.textBoxIp.Text = "127.0.0.1";
+			this.textBoxIp.Leave += new System.EventHandler(this.textBoxIp_Leave);
 			// 
 			// groupBoxServer
 			// 
@@ -544,7 +549,7 @@ namespace FelicaTest
 				
 				// The previous value is kept so that a message is printed only when the address
 				// actually changes.
-				string temp = server.ipAddress.ToString();
+				string temp = String.Format( "{0}", server.ipAddress );
 				server.ipAddress = IPAddress.Parse( textBoxIp.Text );
 
 				if( server.ipAddress.ToString() != temp )
@@ -678,7 +683,7 @@ namespace FelicaTest
 			{
 				sw = new StreamWriter( settingFileName, false );
 				sw.WriteLine( "#Setting: ServerIP, ServerPort, MessageEnabled, ListViewSort, ListViewRemove" );
-				sw.WriteLine( string.Format( "{0},{1},{2},{3},{4}", server.ipAddress.ToString(), server.port, messageEnabled, (int)listViewSort, (int)listViewRemove ) );
+				sw.WriteLine( string.Format( "{0},{1},{2},{3},{4}", server.ipAddress, server.port, messageEnabled, (int)listViewSort, (int)listViewRemove ) );
 			}
 			catch( IOException exp )
 			{
@@ -835,7 +840,7 @@ namespace FelicaTest
 			else
 			{
 				Util.PrintMessage( true, "サーバの開始に失敗しました." );
-				Util.PrintMessage( false, "IP:{0}, Port:{1}", server.ipAddress.ToString(), server.port );
+				Util.PrintMessage( false, "IP:{0}, Port:{1}", server.ipAddress, server.port );
 				return false;
 			}
 		}

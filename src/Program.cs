@@ -15,7 +15,7 @@ namespace FelicaTest
 			// This must run before the first window is created, or it throws
 			// InvalidOperationException.
 			Application.SetCompatibleTextRenderingDefault(false);
-			Application.Run(new Form1());
+			Application.Run(new MainForm());
 		}
 	}
 }

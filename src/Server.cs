@@ -129,6 +129,8 @@ namespace FelicaTest
 					// クライアントからの情報を受信して デコードする //
 					byte[] receiveBytes = new byte[NetworkBuffSize];
 					nRecvSize = socket.Receive(receiveBytes, 0, receiveBytes.Length, 0);
+					if (nRecvSize == 0)
+						break;
 
 					if (nRecvSize > 0)
 					{
