@@ -29,12 +29,14 @@ namespace FelicaTest
 			{
 				return;
 			}
-			int clientId = int.Parse(tokens[0]);
-			long felicaId = long.Parse(tokens[1]);
+			int clientId;
+			long felicaId;
 			DateTime date;
 			try
 			{
-				// A date parse failure is logged and leaves isReady false.
+				// A parse failure is logged and leaves isReady false.
+				clientId = int.Parse(tokens[0]);
+				felicaId = long.Parse(tokens[1]);
 				date = DateTime.Parse(tokens[2]);
 			}
 			catch (Exception e)

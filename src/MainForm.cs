@@ -528,8 +528,10 @@ namespace FelicaTest
 
 		private void buttonOpen_Click(object sender, System.EventArgs e)
 		{
-			StartServer();
-			ChangeComponentState( Modes.Open );
+			if( StartServer() == true )
+			{
+				ChangeComponentState( Modes.Open );
+			}
 		}
 
 		private void buttonClose_Click(object sender, System.EventArgs e)
@@ -678,6 +680,11 @@ namespace FelicaTest
 		private void SaveSettings()
 		{
 			StreamWriter sw = null;
+			
+			if( server == null )
+			{
+				return;
+			}
 			
 			try
 			{

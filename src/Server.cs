@@ -87,6 +87,8 @@ namespace FelicaTest
 						thread.Start();
 						Thread.Sleep(SocketSleepTime);
 					}
+					else
+						socket.Close();
 				}
 			}
 			catch (System.Net.Sockets.SocketException) { }
@@ -263,8 +265,16 @@ namespace FelicaTest
 					tcpListener = null;
 				}
 
+				// Closing a socket lets its worker remove its entries, so the tables are copied first //
+				ArrayList sockets, threads;
+				lock (this)
+				{
+					sockets = new ArrayList(socketHolder.Values);
+					threads = new ArrayList(threadHolder.Values);
+				}
+
 				// close socket //
-				foreach (Socket s in socketHolder.Values)
+				foreach (Socket s in sockets)
 				{
 					if (s.Connected)
 					{
@@ -275,7 +285,7 @@ namespace FelicaTest
 				}
 
 				// close thread //
-				foreach (Thread t in threadHolder.Values)
+				foreach (Thread t in threads)
 				{
 					if (t.IsAlive)
 					{

@@ -104,17 +104,23 @@ namespace FelicaTest.Tests
 		}
 
 		[Fact]
-		public void StopSendsDconAndFreesTheFields()
+		public void StopSendsDconToEveryClientAndFreesTheFields()
 		{
 			using (Window w = new Window())
 			{
 				w.Click("buttonOpen");
-				using (Client c = new Client(DefaultPort))
+				Client[] clients = new Client[8];
+				for (int i = 0; i < clients.Length; i++)
 				{
-					c.Send(Line);
-					Assert.Equal("ACKN", c.ReadLine());
-					w.Click("buttonClose");
+					clients[i] = new Client(DefaultPort);
+					clients[i].Send(Line);
+					Assert.Equal("ACKN", clients[i].ReadLine());
+				}
+				w.Click("buttonClose");
+				foreach (Client c in clients)
+				{
 					Assert.Equal("DCON", c.ReadLine());
+					c.Dispose();
 				}
 				Assert.Throws<SocketException>(() => new Client(DefaultPort));
 				Assert.True(w.Get<TextBox>("textBoxIp").Enabled);
@@ -123,7 +129,7 @@ namespace FelicaTest.Tests
 		}
 
 		[Fact]
-		public void LineWithBadDateIsLoggedWithoutRowOrAnswer()
+		public void LinesWithBadFieldsAreLoggedWithoutRowOrAnswer()
 		{
 			using (Window w = new Window())
 			{
@@ -131,6 +137,8 @@ namespace FelicaTest.Tests
 				using (Client c = new Client(DefaultPort))
 				{
 					c.Send("5,777,not a date");
+					c.Send("five,777,2026/12/18 10:00:00");
+					c.Send("5,card,2026/12/18 10:00:00");
 					c.Send(Line);
 					c.Send("DCON");
 					Assert.Equal("ACKN\n", c.ReadToEnd());

@@ -78,7 +78,6 @@ namespace FelicaTest.Tests
 				Assert.Equal("サーバの開始に失敗しました.", w.Get<StatusBar>("statusBar").Text);
 				Assert.False(w.Form.IsDisposed);
 
-				w.Click("buttonClose");
 				w.TypeAddress("127.0.0.1");
 				w.Click("buttonOpen");
 				AssertServes(4321);
