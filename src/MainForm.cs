@@ -898,8 +898,6 @@ namespace FelicaTest
 		
 		public ListViewItem FormatListViewItem( ClientItem ci )
 		{
-			ListViewItem lvi = null;
-			
 			string[] itemArray =
 			{
 				ci.ip.ToString()+":"+ci.port.ToString(),
@@ -908,9 +906,7 @@ namespace FelicaTest
 				ci.date.ToString()
 			};
 		
-			lvi = new ListViewItem( itemArray );
-			
-			return lvi;
+			return new ListViewItem( itemArray );
 		}
 		
 		/// <summary>

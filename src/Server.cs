@@ -317,10 +317,7 @@ namespace FelicaTest
 		/// <returns></returns>
 		private bool SendNetAck(Socket socket)
 		{
-			string strText = "";
-			strText = CommandAck;
-
-			SendNetMessage(socket, strText);
+			SendNetMessage(socket, CommandAck);
 
 			return true;
 		}
@@ -332,10 +329,7 @@ namespace FelicaTest
 		/// <returns></returns>
 		private bool SendNetNg(Socket socket)
 		{
-			string strText = "";
-			strText = CommandNg;
-
-			SendNetMessage(socket, strText);
+			SendNetMessage(socket, CommandNg);
 
 			return true;
 		}
@@ -347,10 +341,7 @@ namespace FelicaTest
 		/// <returns></returns>
 		private bool SendNetDisconnect(Socket socket)
 		{
-			string strText = "";
-			strText = CommandDisconnect;
-
-			SendNetMessage(socket, strText);
+			SendNetMessage(socket, CommandDisconnect);
 
 			return true;
 		}

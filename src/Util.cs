@@ -77,8 +77,7 @@ namespace FelicaTest
 			{
 				cBuff[i] = Convert.ToChar(bytes[i]);
 			}
-			string str = new string(cBuff);
-			return str;
+			return new string(cBuff);
 		}
 
 		/// <summary>
