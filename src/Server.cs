@@ -130,7 +130,7 @@ namespace FelicaTest
 
 					// クライアントからの情報を受信して デコードする //
 					byte[] receiveBytes = new byte[NetworkBuffSize];
-					nRecvSize = socket.Receive(receiveBytes, 0, receiveBytes.Length, 0);
+					nRecvSize = socket.Receive(receiveBytes, 0, receiveBytes.Length, SocketFlags.None);
 					if (nRecvSize == 0)
 						break;
 
@@ -361,7 +361,7 @@ namespace FelicaTest
 			{
 				buff = Util.ConvertStrToBytes(message + Regex.Unescape(this.form.Delimiter));
 				buff = Util.ChopBytes(buff);
-				socket.Send(buff, 0, buff.Length, 0);
+				socket.Send(buff, 0, buff.Length, SocketFlags.None);
 				Util.PrintMessage("クライアントに送信[{0}]", message);
 				return true;
 			}
